@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
 
@@ -38,7 +37,7 @@ namespace MinibotsDesktop.Tests
             }
         }
 
-        public string Url(string file) { return "https://localhost:" + Port + "/" + file; }
+        public string Url(string file, string scheme = "https") { return scheme + "://localhost:" + Port + "/" + file; }
 
         public void Publish(string version, string downloadUrl, string sha256)
         {
@@ -138,8 +137,8 @@ namespace MinibotsDesktop.Tests
         [InlineData("http", "1.4.0", "https", "ab", Unconfigured)]
         public void CheckForUpdatesRules(string manifestScheme, string version, string downloadScheme, string sha256, string expected)
         {
-            Configure(manifestScheme + site.Url("manifest.json").Substring(5));
-            site.Publish(version, downloadScheme + site.Url("game.exe").Substring(5), sha256);
+            Configure(site.Url("manifest.json", manifestScheme));
+            site.Publish(version, site.Url("game.exe", downloadScheme), sha256);
             UpdateInfo info = null; string message = null;
             using (var owner = new Form())
             {
@@ -156,10 +155,8 @@ namespace MinibotsDesktop.Tests
         public void MismatchedDownloadIsRejectedAndDeleted()
         {
             File.WriteAllBytes(Path.Combine(site.Folder, "game.exe"), new byte[] { 1, 2, 3 });
-            string wrong;
-            using (SHA256 sha = SHA256.Create()) wrong = BitConverter.ToString(sha.ComputeHash(new byte[] { 4, 5, 6 })).Replace("-", "");
             Configure(site.Url("manifest.json"));
-            site.Publish("1.4.0", site.Url("game.exe"), wrong);
+            site.Publish("1.4.0", site.Url("game.exe"), new string('0', 64));
             string[] before = Directory.GetFiles(Path.GetTempPath(), "MinibotsArena-*.exe");
             Label status; Button update;
             using (LauncherForm form = ShowChecked(out status, out update))
