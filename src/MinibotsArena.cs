@@ -89,9 +89,9 @@ namespace MinibotsDesktop
         {
             if (pending == null) return;
             updateButton.Enabled = false; status.Text = "Descargando y verificando…";
-            // The status callback can arrive after the form has closed, so it writes the text only
-            // while the form is alive.
-            UpdateService.DownloadAndInstall(this, pending, delegate(string message) { if (!IsDisposed) status.Text = message; });
+            // The status callback can arrive after the form has closed, so it writes the text, and
+            // enables the button again for another try, only while the form is alive.
+            UpdateService.DownloadAndInstall(this, pending, delegate(string message) { if (!IsDisposed) { status.Text = message; updateButton.Enabled = true; } });
         }
     }
 }
@@ -195,9 +195,10 @@ internal static class UpdateService
                 // The script waits two seconds so this process can exit and release its executable
                 // before the copy overwrites it. If the copy fails, the script exits without
                 // restarting, leaving the downloaded file in place. Otherwise it starts the new
-                // executable, then deletes the download and, through %~f0, the script itself.
+                // executable, then deletes the download and, through %~f0, the script itself. cmd
+                // reads the script in the OEM code page, so it is written in that one.
                 string text = "@echo off\r\ntimeout /t 2 /nobreak >nul\r\ncopy /y \"" + temp + "\" \"" + current + "\" >nul\r\nif errorlevel 1 exit /b 1\r\nstart \"\" \"" + current + "\"\r\ndel \"" + temp + "\"\r\ndel \"%~f0\"\r\n";
-                File.WriteAllText(script, text, System.Text.Encoding.Default);
+                File.WriteAllText(script, text, System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                 owner.BeginInvoke(new MethodInvoker(delegate
                 {
                     status("Actualización verificada. El juego se reiniciará.");
