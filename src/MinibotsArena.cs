@@ -118,8 +118,7 @@ internal static class UpdateService
         {
             if (File.Exists(configPath))
             {
-                var json = new JavaScriptSerializer();
-                var values = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(configPath));
+                var values = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(configPath));
                 if (values != null && values.ContainsKey("manifestUrl")) manifestUrl = Convert.ToString(values["manifestUrl"]);
             }
         }
